@@ -117,7 +117,7 @@ namespace InterfaceSelectorService
         {
             BinaryClientFormatterSinkProvider clientSinkProvider = new BinaryClientFormatterSinkProvider();
             BinaryServerFormatterSinkProvider serverSinkProvider = new BinaryServerFormatterSinkProvider();
-            serverSinkProvider.TypeFilterLevel = TypeFilterLevel.Low;
+            serverSinkProvider.TypeFilterLevel = TypeFilterLevel.Full;
 
             System.Collections.IDictionary properties = new System.Collections.Hashtable();
             properties["portName"] = "myChannel";
