@@ -12,10 +12,13 @@ namespace InterfaceSelector
 		private const int LOG_DEBUG = 1;
 
 		private ListBox listBox1 = new ListBox();
+		private Control uiThread = new Control();
 		private bool showTrace;
 
 		public myLogControl()
 		{
+			// the handle ties uiThread to the thread that makes the control, before the list has one
+			IntPtr handle = uiThread.Handle;
 			listBox1.Dock = DockStyle.Fill;
 			listBox1.IntegralHeight = false;
 			Controls.Add(listBox1);
@@ -62,9 +65,9 @@ namespace InterfaceSelector
 		private delegate void LineEventHandler(string line);
 		private void AddLine(string line)
 		{
-			if (listBox1.InvokeRequired == true)
+			if (uiThread.InvokeRequired == true)
 			{
-				listBox1.Invoke(new LineEventHandler(AddLine), new object[] { line });
+				uiThread.Invoke(new LineEventHandler(AddLine), new object[] { line });
 			}
 			else
 			{
