@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using System.Reflection;
 using System.Runtime.Remoting.Channels;
-using System.Runtime.Remoting.Channels.Ipc;
 using System.Threading;
 using System.Windows.Forms;
 
@@ -19,25 +18,20 @@ namespace Tests
         private Thread program;
         private Form form;
 
-        /// <summary>
-        /// channelTaken: a channel named "ipc" is registered in the domain first, so the program's
-        /// own can't be.
-        /// </summary>
-        public static FormHost Start(string name, bool channelTaken)
+        public static FormHost Start()
         {
-            AppDomain domain = AppDomain.CreateDomain(name, null, AppDomain.CurrentDomain.SetupInformation);
+            AppDomain domain = AppDomain.CreateDomain("tray", null, AppDomain.CurrentDomain.SetupInformation);
             FormHost host = (FormHost)domain.CreateInstanceAndUnwrap(typeof(FormHost).Assembly.FullName, typeof(FormHost).FullName);
-            host.Run(channelTaken);
+            host.Run();
             return host;
         }
 
-        private void Run(bool channelTaken)
+        private void Run()
         {
             Control.CheckForIllegalCrossThreadCalls = true;
-            if (channelTaken)
-                ChannelServices.RegisterChannel(new IpcServerChannel("ipc", "onltaken"), false);
             program = new Thread(delegate() { AppDomain.CurrentDomain.ExecuteAssembly(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "InterfaceSelector.exe")); });
             program.SetApartmentState(ApartmentState.STA);
+            program.IsBackground = true; // the test run may end while the program runs
             program.Start();
         }
 
@@ -131,21 +125,14 @@ namespace Tests
         }
 
         /// <summary>
-        /// Waits for a message box, returns its title and text, and clicks OK.
+        /// Ends the program and frees its IPC port.
         /// </summary>
-        public string[] MessageBoxShown()
+        public void Exit()
         {
-            Form box = OpenForm("MessageBoxForm");
-            return (string[])On(delegate
-            {
-                string text = (string)box.GetType().GetField("msgbox_text", Private).GetValue(box);
-                foreach (Control c in box.Controls)
-                {
-                    if (c is Button)
-                        ((Button)c).PerformClick();
-                }
-                return new string[] { box.Text, text };
-            }, box);
+            On(delegate { Application.Exit(); return null; });
+            program.Join(10000);
+            foreach (IChannel channel in ChannelServices.RegisteredChannels)
+                ChannelServices.UnregisterChannel(channel);
         }
 
         public override object InitializeLifetimeService()

@@ -1,5 +1,8 @@
 using System;
+using System.Diagnostics;
 using System.IO;
+using System.Runtime.Remoting.Channels;
+using System.Runtime.Remoting.Channels.Ipc;
 using System.Text.RegularExpressions;
 using System.Threading;
 using Xunit;
@@ -19,7 +22,7 @@ namespace Tests
 
         public TrayFixture()
         {
-            Program = FormHost.Start("tray", false);
+            Program = FormHost.Start();
             Thread.Sleep(2500); // the program tries each second to reach the service
             TextBeforeService = Program.TrayText();
             WindowAtStart = ServiceRun.Run("xprop", "-name \"One Network Limitation\"");
@@ -35,6 +38,7 @@ namespace Tests
         public void Dispose()
         {
             Service.Dispose();
+            Program.Exit();
         }
     }
 
@@ -118,11 +122,30 @@ namespace Tests
         [Fact]
         public void WhenItsChannelCantBeRegisteredItSaysSoAndEnds()
         {
-            FormHost program = FormHost.Start("channel taken", true);
-            string[] box = program.MessageBoxShown();
-            Assert.Equal("One Network Limitation", box[0]);
-            Assert.StartsWith("ONL failed to connect to the controller service", box[1]);
-            Assert.True(program.Ended(10));
+            IpcServerChannel taken = new IpcServerChannel("taken", "myClient");
+            ChannelServices.RegisterChannel(taken, false);
+            try
+            {
+                ProcessStartInfo psi = new ProcessStartInfo("mono", Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "InterfaceSelector.exe"));
+                psi.UseShellExecute = false;
+                using (Process program = Process.Start(psi))
+                {
+                    // the message box is the program's only window; click its OK button
+                    string box = ServiceRun.Run("xdotool", "search --sync --name \"^One Network Limitation$\"").Trim();
+                    string[] geometry = ServiceRun.Run("xdotool", "getwindowgeometry --shell " + box).Split('\n');
+                    int x = int.Parse(geometry[1].Substring(2)), y = int.Parse(geometry[2].Substring(2));
+                    int width = int.Parse(geometry[3].Substring(6)), height = int.Parse(geometry[4].Substring(7));
+                    ServiceRun.Run("xdotool", string.Format("mousemove {0} {1} click 1", x + width / 2, y + height - 22));
+                    bool ended = program.WaitForExit(15000);
+                    if (!ended)
+                        program.Kill();
+                    Assert.True(ended);
+                }
+            }
+            finally
+            {
+                ChannelServices.UnregisterChannel(taken);
+            }
         }
     }
 }

@@ -206,6 +206,7 @@ namespace InterfaceSelector
 								MessageBoxButtons.OK, MessageBoxIcon.Error);
 				Log(LOG_ERR, "Fatal error: {0}", e.Message);
 				Application.Exit();
+				return;
 			}	
 				t = new Thread(new ThreadStart(this.StartConnection));
 				t.Start();
