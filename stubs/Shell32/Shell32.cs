@@ -119,12 +119,13 @@ namespace Shell32
 
         public FolderItemVerbs Verbs()
         {
+            bool up = IsUp; // read once, so the verb's name and what it does agree
             string verb;
             if (IsDialup)
-                verb = IsUp ? "Disc&onnect" : "C&onnect";
+                verb = up ? "Disc&onnect" : "C&onnect";
             else
-                verb = IsUp ? "Disa&ble" : "En&able";
-            return new FolderItemVerbs(new FolderItemVerb(verb, Name, !IsUp));
+                verb = up ? "Disa&ble" : "En&able";
+            return new FolderItemVerbs(new FolderItemVerb(verb, Name, !up));
         }
 
         private bool IsDialup
