@@ -1,3 +1,4 @@
+using System.Threading;
 using Xunit;
 
 namespace Tests
@@ -77,6 +78,21 @@ namespace Tests
                 run.Link("addr add 198.51.100.6/24 dev ppp2");
                 Assert.True(Client.WaitFor(() => !run.IsUp("ppp2"), 90));
                 Assert.True(run.IsUp("ppp0") && run.IsUp("ppp1"));
+            }
+        }
+
+        [Fact]
+        public void TwoPublicDialupsUpAtTheStartLeaveOneAndTheServiceRuns()
+        {
+            using (ServiceRun run = new ServiceRun(Outside, "eth1", "-",
+                "ppp0", "10.8.0.2/24", "ppp1", "198.51.100.2/24", "ppp2", "203.0.113.2/24"))
+            {
+                run.Start();
+                Assert.True(Client.WaitFor(() => run.IsUp("ppp1") != run.IsUp("ppp2"), 60));
+                Thread.Sleep(3000); // DisableInterface waits 2 s after the switch, then OnStart returns
+                Assert.True(run.IsUp("ppp0") && run.IsUp("ppp1") != run.IsUp("ppp2"));
+                Assert.True(run.Stop());
+                Assert.True(run.Client.Has(run.Client.Lines, "ONL Service stopped"));
             }
         }
 

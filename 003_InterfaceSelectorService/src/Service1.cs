@@ -271,6 +271,7 @@ namespace InterfaceSelectorService
                 adapter.IsEnabled = IsNetworkConnectionEnabled(k);
                 adapter.IsOperational = OpStatus(k);
                 adapter.Type = GetInterfaceType(k);
+                adapter.lastchange = DateTime.Now.Ticks;
 
                 Log(LOG_DEBUG, "connection is {0}", adapter.IsEnabled.ToString());
                 Log(LOG_DEBUG, "IsUp is {0}", adapter.IsOperational.ToString());
