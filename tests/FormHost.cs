@@ -130,7 +130,7 @@ namespace Tests
         public void Exit()
         {
             On(delegate { Application.Exit(); return null; });
-            program.Join(10000);
+            Ended(10);
             foreach (IChannel channel in ChannelServices.RegisteredChannels)
                 ChannelServices.UnregisterChannel(channel);
         }
