@@ -294,6 +294,7 @@ namespace InterfaceSelector
 				adapter.IsEnabled   = IsNetworkConnectionEnabled(name);
 				adapter.IsOperational   = OpStatus(name);
 				adapter.Type        = GetInterfaceType(name);
+				adapter.lastchange  = DateTime.Now.Ticks;
 				Log(LOG_DEBUG, "connection is {0}", adapter.IsEnabled);
 				Log(LOG_DEBUG, "IsUp is {0}", adapter.IsOperational);
 				Log(LOG_DEBUG, "ip address is {0}", adapter.IPAddress);
@@ -775,14 +776,14 @@ namespace InterfaceSelector
 		{				
 			try
 			{
-				ManagementObjectSearcher searcher =
+				using (ManagementObjectSearcher searcher =
 					new ManagementObjectSearcher("root\\wmi",   
-					"SELECT * FROM MSNdis_80211_ReceivedSignalStrength Where active=true"); 
-				ManagementObjectCollection queryCollection = searcher.Get();
-				foreach ( ManagementObject m in queryCollection )
-				{
-					if (name.Equals(m["InstanceName"])) return true;
-				}
+					"SELECT * FROM MSNdis_80211_ReceivedSignalStrength Where active=true"))
+				using (ManagementObjectCollection queryCollection = searcher.Get())
+					foreach ( ManagementObject m in queryCollection )
+					{
+						if (name.Equals(m["InstanceName"])) return true;
+					}
 			}
 			catch { return false; }
 			return false;
@@ -1363,7 +1364,7 @@ namespace InterfaceSelector
 
 				foreach (string str in strs)
 				{
-					if (suffix.EndsWith(str)) return true;
+					if (str.Trim() != "" && ("." + suffix).EndsWith("." + str.Trim())) return true;
 				}
 			}
 			return false;
@@ -1384,6 +1385,7 @@ namespace InterfaceSelector
 			}
 			
 			object o = key.GetValue("dnssuffix");
+			key.Close();
 			if (o == null) return "";
 
 			return (string) o;
