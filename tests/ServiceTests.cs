@@ -125,6 +125,41 @@ namespace Tests
         }
 
         [Fact]
+        public void AddressChangesAreHandledOneAtATime()
+        {
+            using (ServiceRun run = new ServiceRun(Outside, "eth1", "192.168.10.2/24", "Wireless0", "10.20.0.2/16", "ppp0", "-", "ppp1", "-"))
+            {
+                run.Start();
+                Client c = run.Client;
+                Assert.True(run.Started("Starting all Wireless adapters..."));
+                run.Link("addr add 10.8.0.2/24 dev ppp0");
+                Thread.Sleep(500);
+                run.Link("addr add 198.51.100.2/24 dev ppp1");
+                Assert.True(Client.WaitFor(() => c.Lines.FindAll(l => l == "policy check!").Count >= 3, 90));
+                string order = string.Join("|", c.Lines.FindAll(l => l == "Network change event!" || l == "policy check!"));
+                Assert.DoesNotContain("Network change event!|Network change event!", order);
+                Assert.True(!run.IsUp("Wireless0") && !run.IsUp("ppp1") && run.IsUp("eth1") && run.IsUp("ppp0"));
+            }
+        }
+
+        [Fact]
+        public void ARemovedConnectionLeavesTheServiceEnforcing()
+        {
+            using (ServiceRun run = new ServiceRun(Outside, "eth1", "192.168.10.2/24", "eth2", "192.168.20.2/24", "Wireless0", "10.20.0.2/16", "ppp0", "-"))
+            {
+                run.Start();
+                Assert.True(run.Started("Starting all Wireless adapters..."));
+                run.Link("link del eth2");
+                run.Link("addr add 10.8.0.2/24 dev ppp0");
+                Assert.True(run.Started("Stopping all Dialup adapters..."));
+                Assert.False(run.IsUp("Wireless0"));
+                run.Link("addr del 10.8.0.2/24 dev ppp0");
+                Assert.True(Client.WaitFor(() => run.IsUp("Wireless0"), 90));
+                Assert.True(run.IsUp("eth1") && run.IsUp("ppp0"));
+            }
+        }
+
+        [Fact]
         public void StopIsLoggedAndTheServiceStartsAgain()
         {
             using (ServiceRun run = new ServiceRun(Outside, "eth1", "192.168.10.2/24"))

@@ -9,6 +9,7 @@ using System.Windows.Forms;
 using System.Threading;
 using System.Management;
 using System.Collections.Generic;
+using System.Runtime.CompilerServices;
 using Microsoft.Win32;
 
 using System.Runtime.Remoting;
@@ -49,6 +50,7 @@ namespace InterfaceSelectorService
                 new NetworkAddressChangedEventHandler(NetworkChange_NetworkAddressChanged);
         }
 
+        [MethodImpl(MethodImplOptions.Synchronized)]
         protected override void OnStart(string[] args)
         {
             Log(LOG_INFO, "ONL Service starting");
@@ -103,6 +105,7 @@ namespace InterfaceSelectorService
 
 
 
+        [MethodImpl(MethodImplOptions.Synchronized)]
         protected override void OnStop()
         {
             Log(LOG_INFO, "ONL Service stopped");
@@ -205,10 +208,14 @@ namespace InterfaceSelectorService
 
 
         /// <summary>
-        /// Event handler: called when a network address changes
+        /// Event handler: called when a network address changes; one at a time, and not
+        /// while the service starts or stops
         /// </summary>
+        [MethodImpl(MethodImplOptions.Synchronized)]
         void NetworkChange_NetworkAddressChanged(object sender, EventArgs e)
         {
+            if (Adapters == null) return;
+
             Log(LOG_DEBUG, "--------------------");
             Log(LOG_DEBUG, "Network change event!");
 
@@ -534,10 +541,13 @@ namespace InterfaceSelectorService
                             return true;
                         }
                     }
+                    throw new ArgumentException("No enable or disable verb found.");
                 }
             }
 
-            throw new ArgumentException("No enable or disable verb found.");
+            // the connection is gone from the folder (removed or unplugged)
+            enableDisableVerb = null;
+            return false;
         }
 
         private ArrayList GetData(FolderItem2 networkConnection)
@@ -754,15 +764,16 @@ namespace InterfaceSelectorService
         {
             try
             {
-                ManagementObjectSearcher wmiRadioSearch = new ManagementObjectSearcher("root\\wmi",
-              "SELECT * FROM MSNdis_80211_ReceivedSignalStrength Where active=true");
-                foreach (ManagementObject queryObj in wmiRadioSearch.Get())
-                {
-                    if (name.Equals(queryObj["InstanceName"]))
+                using (ManagementObjectSearcher wmiRadioSearch = new ManagementObjectSearcher("root\\wmi",
+              "SELECT * FROM MSNdis_80211_ReceivedSignalStrength Where active=true"))
+                using (ManagementObjectCollection found = wmiRadioSearch.Get())
+                    foreach (ManagementObject queryObj in found)
                     {
-                        return true;
+                        if (name.Equals(queryObj["InstanceName"]))
+                        {
+                            return true;
+                        }
                     }
-                }
             }
             catch
             {
@@ -1205,9 +1216,9 @@ namespace InterfaceSelectorService
             Shell32.FolderItemVerb v;
 
             var adapter = Adapters[name];
-            if (IsNetworkConnectionEnabled(adapter.Item, out v))
+            if (IsNetworkConnectionEnabled(adapter.Item, out v) || v == null)
             {
-                // already enabled ...
+                // already enabled, or gone ...
                 return;
             }
 
@@ -1450,7 +1461,7 @@ namespace InterfaceSelectorService
                 foreach (var cs in multiplesuffixes)
                 {
 
-                    if (suffix.EndsWith(cs))
+                    if (cs.Trim() != "" && ("." + suffix).EndsWith("." + cs.Trim()))
                     {
                         return true;
                     }
@@ -1473,6 +1484,7 @@ namespace InterfaceSelectorService
             }
 
             object o = RK.GetValue("dnssuffix");
+            RK.Close();
             if (o == null) return "";
             return (string)o;
         }
