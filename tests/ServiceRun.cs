@@ -56,7 +56,8 @@ namespace Tests
         }
 
         /// <summary>
-        /// Waits for the last line that OnStart logs, then a second for OnStart to return.
+        /// Waits for a line that the service logs, such as the last one of OnStart, then a second
+        /// for the step it begins (OnStart returning, a last switch) to finish.
         /// </summary>
         public bool Started(string lastLine)
         {
