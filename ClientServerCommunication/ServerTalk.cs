@@ -71,7 +71,7 @@ namespace ClientServerCommunication
         /// </summary>
         public static bool IsConnected()
         {
-            return !(cw == null);
+            return cw != null;
         }
 
         /// <summary>

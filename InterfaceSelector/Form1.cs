@@ -125,8 +125,7 @@ namespace InterfaceSelector
 		   m_notifyicon.Text = "One Network Limitation (Starting)" ;
 		   m_notifyicon.Visible = true;
 		   
-		   Type type = this.GetType();
-		   m_notifyicon.Icon = new Icon(type,"Shield.ico");
+		   m_notifyicon.Icon = new Icon(GetType(), "Shield.ico");
 		   m_notifyicon.ContextMenu = SystrayMenu;
 		   m_notifyicon.DoubleClick += new EventHandler(m_notifyicon_DoubleClick);
 		   
@@ -220,11 +219,7 @@ namespace InterfaceSelector
 			{
 				try
 				{
-					object obj;
-				
-					Type type = typeof(ServerTalk);
-					obj = (ServerTalk) Activator.GetObject(type, "ipc://myChannel/TalkIsGood");
-					_ServerTalk = (ServerTalk) obj;
+					_ServerTalk = (ServerTalk) Activator.GetObject(typeof(ServerTalk), "ipc://myChannel/TalkIsGood");
 					_ServerTalk.RegisterClient(Guid.NewGuid().ToString(), 
 												new delCommsInfo(_ClientTalk.HandleToClient),
 												new delBalloonInfo(_ClientTalk.BalloonHandler),
