@@ -79,7 +79,7 @@ namespace InterfaceSelectorService
                     item.Name, ((string)item.ExtendedProperty("infotip")).ToString());
 
                 bool isEnabled = IsNetworkConnectionEnabled(item);
-                Log(LOG_INFO, "Found {0}   Enabled={1}", s, isEnabled.ToString());
+                Log(LOG_INFO, "Found {0}   Enabled={1}", s, isEnabled);
 
                 NetworkAdapter adapter = new NetworkAdapter();
                 adapter.Name = item.Name;
@@ -122,7 +122,7 @@ namespace InterfaceSelectorService
             BinaryServerFormatterSinkProvider serverSinkProvider = new BinaryServerFormatterSinkProvider();
             serverSinkProvider.TypeFilterLevel = TypeFilterLevel.Full;
 
-            System.Collections.IDictionary properties = new System.Collections.Hashtable();
+            IDictionary properties = new Hashtable();
             properties["portName"] = "myChannel";
             properties["authorizedGroup"] = "Everyone";
 
@@ -184,7 +184,7 @@ namespace InterfaceSelectorService
             }
             catch (Exception ex)
             {
-                LogError(ex.Message.ToString());
+                LogError(ex.Message);
             }
         }
 
@@ -280,9 +280,9 @@ namespace InterfaceSelectorService
                 adapter.Type = GetInterfaceType(k);
                 adapter.lastchange = DateTime.Now.Ticks;
 
-                Log(LOG_DEBUG, "connection is {0}", adapter.IsEnabled.ToString());
-                Log(LOG_DEBUG, "IsUp is {0}", adapter.IsOperational.ToString());
-                Log(LOG_DEBUG, "ip address is {0}", adapter.IPAddress.ToString());
+                Log(LOG_DEBUG, "connection is {0}", adapter.IsEnabled);
+                Log(LOG_DEBUG, "IsUp is {0}", adapter.IsOperational);
+                Log(LOG_DEBUG, "ip address is {0}", adapter.IPAddress);
 
                 // make all wirless and ethernet checkbox immediately active
 
@@ -328,13 +328,13 @@ namespace InterfaceSelectorService
 
                 if (adapter.IsEnabled != newIsEnabled)
                 {
-                    Log(LOG_DEBUG, "-> connection changed to {0}", newIsEnabled.ToString());
+                    Log(LOG_DEBUG, "-> connection changed to {0}", newIsEnabled);
                     adapter.IsEnabled = newIsEnabled;
                     change = true;
                 }
                 else
                 {
-                    Log(LOG_DEBUG, "connection is {0}", adapter.IsEnabled.ToString());
+                    Log(LOG_DEBUG, "connection is {0}", adapter.IsEnabled);
                 }
 
                 // get operational status
@@ -343,13 +343,13 @@ namespace InterfaceSelectorService
 
                 if (adapter.IsOperational != newIsUp)
                 {
-                    Log(LOG_DEBUG, "-> IsUp changed to {0}", newIsUp.ToString());
+                    Log(LOG_DEBUG, "-> IsUp changed to {0}", newIsUp);
                     adapter.IsOperational = newIsUp;
                     change = true;
                 }
                 else
                 {
-                    Log(LOG_DEBUG, "IsUp is {0}", newIsUp.ToString());
+                    Log(LOG_DEBUG, "IsUp is {0}", newIsUp);
                 }
 
 
@@ -359,13 +359,13 @@ namespace InterfaceSelectorService
 
                 if (!adapter.IPAddress.Equals(newIPNumber))
                 {
-                    Log(LOG_DEBUG, "-> ip address changed to {0}", newIPNumber.ToString());
+                    Log(LOG_DEBUG, "-> ip address changed to {0}", newIPNumber);
                     adapter.IPAddress = newIPNumber;
                     change = true;
                 }
                 else
                 {
-                    Log(LOG_DEBUG, "ip address is {0}", newIPNumber.ToString());
+                    Log(LOG_DEBUG, "ip address is {0}", newIPNumber);
                 }
 
                 // did something change?
@@ -508,14 +508,14 @@ namespace InterfaceSelectorService
             return IsNetworkConnectionEnabled(item, out enableDisableVerb);
         }
 
-        private bool IsNetworkConnectionEnabled(FolderItem2 i, out Shell32.FolderItemVerb enableDisableVerb)
+        private bool IsNetworkConnectionEnabled(FolderItem2 item, out Shell32.FolderItemVerb enableDisableVerb)
         {
             Folder networkConnectionsFolder = GetNetworkConnectionsFolder();
 
             FolderItems networkConnections = networkConnectionsFolder.Items();
             foreach (FolderItem2 networkConnection in networkConnections)
             {
-                if (i.Name.Equals(networkConnection.Name))
+                if (item.Name.Equals(networkConnection.Name))
                 {
                     FolderItemVerbs verbs = networkConnection.Verbs();
                     foreach (FolderItemVerb verb in verbs)
@@ -587,11 +587,11 @@ namespace InterfaceSelectorService
             {
                 if (name.Equals(adapter.Name))
                 {
-                    foreach (IPAddressInformation _ipAddressInformation in adapter.GetIPProperties().UnicastAddresses)
+                    foreach (IPAddressInformation ipAddressInformation in adapter.GetIPProperties().UnicastAddresses)
                     {
-                        if (_ipAddressInformation.Address.AddressFamily == AddressFamily.InterNetwork)
+                        if (ipAddressInformation.Address.AddressFamily == AddressFamily.InterNetwork)
                         {
-                            return _ipAddressInformation.Address;
+                            return ipAddressInformation.Address;
 
                         }
                     }
@@ -610,10 +610,10 @@ namespace InterfaceSelectorService
             {
                 if (name.Equals(adapter.Name))
                 {
-                    string ssfix = adapter.GetIPProperties().DnsSuffix;
-                    if (ssfix != "")
+                    string dnsSuffix = adapter.GetIPProperties().DnsSuffix;
+                    if (dnsSuffix != "")
                     {
-                        suffix = ssfix;
+                        suffix = dnsSuffix;
                     }
                     break;
                 }
@@ -631,13 +631,13 @@ namespace InterfaceSelectorService
 
             foreach (NetworkInterface adapter in adapters)
             {
-                string ssfix = adapter.GetIPProperties().DnsSuffix;
-                if (ssfix == "")
+                string dnsSuffix = adapter.GetIPProperties().DnsSuffix;
+                if (dnsSuffix == "")
                 {
-                    ssfix = "<none>";
+                    dnsSuffix = "<none>";
                 }
 
-                Log(LOG_DEBUG, "connection {0} has dns suffix {1}", adapter.Name, ssfix);
+                Log(LOG_DEBUG, "connection {0} has dns suffix {1}", adapter.Name, dnsSuffix);
             }
         }
 
@@ -688,16 +688,16 @@ namespace InterfaceSelectorService
 
             // try to get internal info
             NetworkInterface[] adapters = NetworkInterface.GetAllNetworkInterfaces();
-            foreach (NetworkInterface aadapter in adapters)
+            foreach (NetworkInterface networkInterface in adapters)
             {
 
-                if (InterfaceName.Equals(aadapter.Name))
+                if (InterfaceName.Equals(networkInterface.Name))
                 {
 
-                    string Type = aadapter.NetworkInterfaceType.ToString();
+                    string Type = networkInterface.NetworkInterfaceType.ToString();
                     if (Type == "Ethernet")
                     {
-                        if (IsWireless(aadapter.Description) || InterfaceName.StartsWith("Wireless"))
+                        if (IsWireless(networkInterface.Description) || InterfaceName.StartsWith("Wireless"))
                         {
                             Type = "Wireless";
                         }
@@ -725,7 +725,7 @@ namespace InterfaceSelectorService
                 {
                     foreach (IPAddressInformation myIpAddressInformation in adapter.GetIPProperties().UnicastAddresses)
                     {
-                        Log(LOG_DEBUG, "{0} returned with address {1}", name, myIpAddressInformation.Address.ToString());
+                        Log(LOG_DEBUG, "{0} returned with address {1}", name, myIpAddressInformation.Address);
 
                         // determine connection type
 
@@ -820,8 +820,8 @@ namespace InterfaceSelectorService
             }
             if (ipn.StartsWith("172."))
             {
-                byte[] ins = ip.GetAddressBytes();
-                if (ins[0] == 172 && ins[1] > 15 && ins[1] < 32)
+                byte[] bytes = ip.GetAddressBytes();
+                if (bytes[0] == 172 && bytes[1] > 15 && bytes[1] < 32)
                 {
                     return true;
                 }
@@ -1189,16 +1189,16 @@ namespace InterfaceSelectorService
         {
             var adapter = Adapters[name];
 
-            Shell32.FolderItemVerb v;
+            Shell32.FolderItemVerb enableDisableVerb;
 
             int i = 5;
             do
             {
-                if (IsNetworkConnectionEnabled(adapter.Item, out v))
+                if (IsNetworkConnectionEnabled(adapter.Item, out enableDisableVerb))
                 {
                     Log(LOG_WARNING, "*** Disable {0}", adapter.Item.Name);
                     ServerTalk.ShowBalloon("One Network Limitation", string.Format("The network connection [{0}] is now disabled because an active connection already exists and only one active connection is allowed. If you need this connection again, please close the existing connection first." , name));
-                    v.DoIt();
+                    enableDisableVerb.DoIt();
                     Thread.Sleep(2000);
                     return;                   
                 }
@@ -1213,22 +1213,22 @@ namespace InterfaceSelectorService
 
         private void EnableInterface(string name)
         {
-            Shell32.FolderItemVerb v;
+            Shell32.FolderItemVerb enableDisableVerb;
 
             var adapter = Adapters[name];
-            if (IsNetworkConnectionEnabled(adapter.Item, out v) || v == null)
+            if (IsNetworkConnectionEnabled(adapter.Item, out enableDisableVerb) || enableDisableVerb == null)
             {
                 // already enabled, or gone ...
                 return;
             }
 
             Log(LOG_WARNING, "*** Enable {0}", adapter.Item.Name);
-            v.DoIt();
+            enableDisableVerb.DoIt();
 
             for (int i = 0; i < 10; i++)
             {
                 Thread.Sleep(1000);
-                if (IsNetworkConnectionEnabled(adapter.Item, out v))
+                if (IsNetworkConnectionEnabled(adapter.Item, out enableDisableVerb))
                 {
                     break;
                 }
@@ -1474,17 +1474,17 @@ namespace InterfaceSelectorService
         private string GetRegistryKey()
         {
             //registry key
-            Microsoft.Win32.RegistryKey RK;
-            string Key = @"Software\" + Application.CompanyName + "\\ONL";
-            RK = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(Key, true);
-            if (RK == null)
+            RegistryKey key;
+            string keyname = @"Software\" + Application.CompanyName + "\\ONL";
+            key = Registry.LocalMachine.OpenSubKey(keyname, true);
+            if (key == null)
             {
-                RK = Microsoft.Win32.Registry.LocalMachine.CreateSubKey(Key);
-                RK.SetValue("dnssuffix", "mycorp.net", RegistryValueKind.String);
+                key = Registry.LocalMachine.CreateSubKey(keyname);
+                key.SetValue("dnssuffix", "mycorp.net", RegistryValueKind.String);
             }
 
-            object o = RK.GetValue("dnssuffix");
-            RK.Close();
+            object o = key.GetValue("dnssuffix");
+            key.Close();
             if (o == null) return "";
             return (string)o;
         }
