@@ -1359,7 +1359,8 @@ namespace InterfaceSelector
 
 				foreach (string str in strs)
 				{
-					if (str.Trim() != "" && ("." + suffix).EndsWith("." + str.Trim())) return true;
+					string entry = str.Trim();
+					if (entry != "" && ("." + suffix).EndsWith("." + entry)) return true;
 				}
 			}
 			return false;

@@ -1461,7 +1461,8 @@ namespace InterfaceSelectorService
                 foreach (var cs in multiplesuffixes)
                 {
 
-                    if (cs.Trim() != "" && ("." + suffix).EndsWith("." + cs.Trim()))
+                    string entry = cs.Trim();
+                    if (entry != "" && ("." + suffix).EndsWith("." + entry))
                     {
                         return true;
                     }
